@@ -44,6 +44,19 @@ namespace CyreZo
 		private bool isPinorPukSet = false;
 		#endregion
 
+		#region Constructor
+		public GC79Plugin()
+		{
+			bugHandler = new BugsHandler.BugsHandler();
+			simState = new SIMStateTypes();
+			smsConfig = new SMSSettings();
+			shutdownDevice = new ManualResetEvent(false);
+			thrdGC79 = new Thread(new ThreadStart(this.runGC79Processes));
+			rasCon = new RASConnection();
+			rasCon.TrafficOccurred += new TrafficOccurredDelegate (this.onRASTrafficOccurred);
+		}
+		#endregion
+
 		#region Background operations
 
 		#region Thread meat 
@@ -1053,7 +1066,7 @@ namespace CyreZo
 								if (device.DescriptiveName.Trim().Length == 0)
 									device.DescriptiveName = "Sony Ericsson";
 								if (((PCCardModem) device).IMEINo.Trim().Length == 0)
-									((PCCardModem) device).IMEINo = modem.IMSI;
+									((PCCardModem) device).IMEINo = strSerialNo;
 							}
 						}
 						catch (Exception e) 
@@ -1986,7 +1999,7 @@ namespace CyreZo
 				{
 					// The send happens only when SMS is configured and the modem lock is obtained.
 					// Otherwise the result is 0.
-					if (Monitor.TryEnter(modem, 5000) && smsConfigured == true)
+					if (smsConfigured == true && Monitor.TryEnter(modem, 5000))
 					{
 						modemAvail = true;
 						retVal = modem.SendMessage(newSMS);
