@@ -50,10 +50,6 @@ namespace CyreZo
 			bugHandler = new BugsHandler.BugsHandler();
 			simState = new SIMStateTypes();
 			smsConfig = new SMSSettings();
-			shutdownDevice = new ManualResetEvent(false);
-			thrdGC79 = new Thread(new ThreadStart(this.runGC79Processes));
-			rasCon = new RASConnection();
-			rasCon.TrafficOccurred += new TrafficOccurredDelegate (this.onRASTrafficOccurred);
 		}
 		#endregion
 
@@ -115,14 +111,15 @@ namespace CyreZo
 											// Available. Repeated Available readings do nothing,
 											// so subscribers are not flooded.
 											if (oldState == NetworkStateType.NoSignal
-												|| oldState == NetworkStateType.Unavailable)
+												|| oldState == NetworkStateType.Unavailable
+												|| oldStateGPRS != NetworkStateType.Available)
 											{	
 												newStateGPRS = this.getGPRSRegState();
 												strNetName = this.getNetworkProvider();
 												// oldState becomes Available here whether or not
 												// GPRS is registered. The GPRS branches below are
-												// reached only while oldState was NoSignal or
-												// Unavailable, that is, on this same transition.
+												// reached on this same transition and, while GPRS
+												// is not yet registered, on every later poll.
 												oldState = newState;
 												if (newStateGPRS == NetworkStateType.Available)
 												{
@@ -743,8 +740,8 @@ namespace CyreZo
 
 		/// <summary>
 		/// This opens the modem once per open/close cycle. A second call while openCalled is set
-		/// just reports success. isCriticalActRunning stays set throughout, so the background loop
-		/// does not poll a half-initialised device.
+		/// just reports whether the first one succeeded. isCriticalActRunning stays set throughout,
+		/// so the background loop does not poll a half-initialised device.
 		/// </summary>
 		public override bool OpenDevice()
 		{
@@ -758,9 +755,8 @@ namespace CyreZo
 				if (openCalled == true)
 				{
 					bugHandler.Log(LogInfoLevel.DebugMessage, "Device Already Opened", "CyreZo");
-					retVal = isReady = true;
-					devInit = true;
-					return true;
+					retVal = devInit = isReady;
+					return retVal;
 				}
 				else
 				{
@@ -779,6 +775,12 @@ namespace CyreZo
 
 				if (isReady == false)
 				{
+					// Each open/close cycle gets its own polling thread, shutdown event and RAS
+					// connection, as CloseDevice ends and releases them.
+					shutdownDevice = new ManualResetEvent(false);
+					thrdGC79 = new Thread(new ThreadStart(this.runGC79Processes));
+					rasCon = new RASConnection();
+					rasCon.TrafficOccurred += new TrafficOccurredDelegate (this.onRASTrafficOccurred);
 					curNetwork = new Gen25Network();
 					curNetwork.VolumeUnit = "Bytes";
 					curNetwork.TypeOfNetwork = NetworkType.GPRS;
@@ -999,7 +1001,7 @@ namespace CyreZo
 				try
 				{
 					isCriticalActRunning = false;
-					openCalled = false;
+					openCalled = isReady = false;
 				}
 				finally
 				{ 
@@ -1033,10 +1035,12 @@ namespace CyreZo
 		public override void RefreshDeviceData()
 		{
 			bool modemAvail = false;
+			bool refreshing = false;
 			try
 			{
 				if (isCriticalActRunning == false && isReady == true)
 				{
+					refreshing = true;
 					Monitor.Enter(this);
 					try
 					{
@@ -1093,7 +1097,8 @@ namespace CyreZo
 				Monitor.Enter(this);
 				try
 				{
-					isCriticalActRunning = false;
+					if (refreshing == true)
+						isCriticalActRunning = false;
 				}
 				finally
 				{ 
@@ -1464,6 +1469,7 @@ namespace CyreZo
 							// requests automatic operator selection. The 7 s pause that follows
 							// gives the modem time to register before the background loop resumes.
 							Thread.Sleep(2000);
+							modemAvail = false;
 							if (Monitor.TryEnter(modem, 5000))
 							{
 								modemAvail = true;
@@ -1691,7 +1697,7 @@ namespace CyreZo
 							//update the simstate
 							simState.setStatus(SIMStateType.PINEnabled, true);
 							simState.setStatus(SIMStateType.PINReady, true);
-							simState.setStatus(SIMStateType.PUKRequired, true);
+							simState.setStatus(SIMStateType.PUKRequired, false);
 							simState.setStatus(SIMStateType.PUKSent, true);
 						}
 					}
@@ -1894,14 +1900,15 @@ namespace CyreZo
 		/// </summary>
 		public bool ConfigureSMS()
 		{
-			bool retVal, modemAvail;
-			retVal = modemAvail = false;
+			bool retVal, modemAvail, wasCriticalActRunning;
+			retVal = modemAvail = wasCriticalActRunning = false;
 			
 			try
 			{
 				Monitor.Enter(this);
 				try
 				{
+					wasCriticalActRunning = isCriticalActRunning;
 					isCriticalActRunning = true;
 				}
 				finally
@@ -1954,7 +1961,8 @@ namespace CyreZo
 				Monitor.Enter(this);
 				try
 				{
-					isCriticalActRunning = false;
+					// A caller such as SendSMS keeps its own operation marked as running.
+					isCriticalActRunning = wasCriticalActRunning;
 				}
 				finally
 				{ 
@@ -2218,6 +2226,7 @@ namespace CyreZo
 					{
 						modemAvail = true;
 						modem.WriteEntry(newEntry);
+						retVal = true;
 					}
 				}
 				catch (Exception e) 
@@ -2229,7 +2238,6 @@ namespace CyreZo
 					if (modemAvail == true)
 						Monitor.Exit(modem);
 				}
-				retVal = true;
 			}
 			catch (Exception e) 
 			{

@@ -21,6 +21,7 @@ namespace CyreZo.ATBasedModems
 		string pin, puk, serviceCentre, store, phonebook;
 		Gen3Network selected;
 		int band, messageReference;
+		DateTime attachedAt;
 
 		public bool Power { get; set; }
 		public bool ExtendedError { get; set; }
@@ -142,12 +143,16 @@ namespace CyreZo.ATBasedModems
 				gprsReports = report;
 				return "OK";
 			}
-			return new Gen3Network { State = Registered && attached ? NetworkStateType.Available : NetworkStateType.NoSignal };
+			return new Gen3Network { State = Registered && attached && DateTime.Now >= attachedAt ? NetworkStateType.Available : NetworkStateType.NoSignal };
 		}
 
 		public object AttachGPRS(ATCommandType type, bool attach)
 		{
+			// The card's AttachSeconds (none: at once) is how long the GPRS attach takes.
+			int seconds;
+			int.TryParse(Card("AttachSeconds"), out seconds);
 			attached = attach;
+			attachedAt = DateTime.Now.AddSeconds(seconds);
 			return "OK";
 		}
 

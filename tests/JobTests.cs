@@ -106,6 +106,15 @@ public class JobTests : IDisposable
 	}
 
 	[Fact]
+	public void Open_AfterAFailedOpen_StillFails()
+	{
+		Environment.SetEnvironmentVariable("GC79_CARD", Path.Combine(Path.GetTempPath(), "no-such.card"));
+		plugin.Device = device;
+		Assert.False(plugin.OpenDevice());
+		Assert.False(plugin.OpenDevice());
+	}
+
+	[Fact]
 	public void Polling_ReportsTheNetworkAndSignal()
 	{
 		Open();
@@ -115,6 +124,14 @@ public class JobTests : IDisposable
 		Assert.Equal("Home Net", Selected.Name);
 		Assert.Equal(SignalStrengthType.High, Selected.SignalStrength);
 		Assert.Equal(NetworkStateType.Available, plugin.ActiveState);
+	}
+
+	[Fact]
+	public void Polling_GPRSAttachingAfterGSM_StillReportsTheNetwork()
+	{
+		Open("AttachSeconds=6");
+		Expect("NetworkSwitched " + NetworkStatus.NetworkSwitched, 25);
+		Expect("NetworkStateChanged " + NetworkStatus.NetworkStateChangeSuccessful + " Available");
 	}
 
 	[Fact]
@@ -298,6 +315,7 @@ public class JobTests : IDisposable
 		Open();
 		Assert.True(plugin.SetActiveMemory("ME"));
 		Assert.True(plugin.SaveEntry(new PhonebookEntry { Index = 3, Number = "+4911", Name = "Ann Lee" }));
+		Assert.False(plugin.SaveEntry(new PhonebookEntry { Index = 11, Number = "+4912", Name = "Bo Lee" }));
 		PhonebookMemory memory = plugin.GetMemorySettings();
 		Assert.Equal(new[] { 1, 10 }, new[] { memory.Used, memory.TotalLocations });
 		Assert.Equal(new[] { "3 +4911 Ann Lee" }, plugin.GetEntries().Select(entry => entry.Index + " " + entry.Number + " " + entry.Name));
@@ -353,6 +371,11 @@ public class JobTests : IDisposable
 		Assert.Equal("", plugin.ConnectInfo.IPAddress);
 		Thread polling = (Thread) typeof(GC79Plugin).GetField("thrdGC79", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plugin);
 		Assert.False(polling.IsAlive);
+		// The same plug-in opens again with a new card session and polling.
+		lock (events)
+			events.Clear();
+		Assert.True(opened = plugin.OpenDevice());
+		Expect("NetworkSwitched " + NetworkStatus.NetworkSwitched);
 	}
 	#endregion
 }
