@@ -22,7 +22,7 @@ namespace CyreZo
 		private ManualResetEvent shutdownDevice = null;
 		
 		// Created once per device
-		Network curNetwork = null;
+		Gen25Network curNetwork = null;
 		//Network selection method
 		NetworkSelectionMode curNetSelMode = NetworkSelectionMode.Automatic;
 		//Maintains the SIM state for this device
@@ -129,10 +129,10 @@ namespace CyreZo
 														oldStateGPRS = newStateGPRS;
 														bugHandler.Log(LogInfoLevel.DebugMessage, "Current network name: " + strNetName, "CyreZo");
 														
-														((Gen25Network) curNetwork).Name = strNetName;
-														((Gen25Network) curNetwork).MNC = "";
-														((Gen25Network) curNetwork).MCC = "";
-														((Gen25Network) curNetwork).SignalStrength = newStrength = oldStrength = SignalStrengthType.None;
+														curNetwork.Name = strNetName;
+														curNetwork.MNC = "";
+														curNetwork.MCC = "";
+														curNetwork.SignalStrength = newStrength = oldStrength = SignalStrengthType.None;
 
 														curNetwork.State = NetworkStateType.Available;
 
@@ -151,10 +151,10 @@ namespace CyreZo
 													&& oldStateGPRS == NetworkStateType.Available)
 												{
 													oldStateGPRS = newStateGPRS;
-													((Gen25Network) curNetwork).Name = "";
-													((Gen25Network) curNetwork).MNC = "";
-													((Gen25Network) curNetwork).MCC = "";
-													((Gen25Network) curNetwork).SignalStrength = newStrength = oldStrength = SignalStrengthType.None;
+													curNetwork.Name = "";
+													curNetwork.MNC = "";
+													curNetwork.MCC = "";
+													curNetwork.SignalStrength = newStrength = oldStrength = SignalStrengthType.None;
 													
 													curNetwork.State = NetworkStateType.NoSignal;
 													//Notify the user.
@@ -172,10 +172,10 @@ namespace CyreZo
 											// then seen again and the Available events fire once
 											// more.
 											oldStateGPRS = NetworkStateType.NoSignal; 
-											((Gen25Network) curNetwork).Name = "";
-											((Gen25Network) curNetwork).MNC = "";
-											((Gen25Network) curNetwork).MCC = "";
-											((Gen25Network) curNetwork).SignalStrength = newStrength = oldStrength = SignalStrengthType.None;
+											curNetwork.Name = "";
+											curNetwork.MNC = "";
+											curNetwork.MCC = "";
+											curNetwork.SignalStrength = newStrength = oldStrength = SignalStrengthType.None;
 											
 											curNetwork.State = NetworkStateType.NoSignal;
 											//Notify the user.
@@ -202,7 +202,7 @@ namespace CyreZo
 												if (oldStrength != newStrength)
 												{
 													oldStrength = newStrength;
-													((Gen25Network) curNetwork).SignalStrength = oldStrength;
+													curNetwork.SignalStrength = oldStrength;
 													this.onSignalStrengthChanged(oldStrength);
 												}
 											}
@@ -571,7 +571,7 @@ namespace CyreZo
 						Monitor.Exit(modem);
 				}
 				if (retNet != null && retNet is Gen3Network)
-					netState = ((Network) (Gen3Network) retNet).State;
+					netState = ((Gen3Network) retNet).State;
 			}
 			catch (Exception e) 
 			{
@@ -605,7 +605,7 @@ namespace CyreZo
 						Monitor.Exit(modem);
 				}
 				if (retNet != null && retNet is Gen3Network)
-					netState = ((Network) (Gen3Network) retNet).State;
+					netState = ((Gen3Network) retNet).State;
 			}
 			catch (Exception e) 
 			{
@@ -644,7 +644,7 @@ namespace CyreZo
 						Monitor.Exit(modem);
 				}
 				if (retNetworkProvider != null && retNetworkProvider is Gen3Network)
-					strNetworkProvider = ((Gen25Network)(Gen3Network) retNetworkProvider).Name;
+					strNetworkProvider = ((Gen3Network) retNetworkProvider).Name;
 			}
 			catch (Exception e) 
 			{
@@ -1082,9 +1082,9 @@ namespace CyreZo
 							if (modemAvail == true)
 								Monitor.Exit(modem);
 						}
-						((HardwareDevice) (PCCardModem) device).Driver = strModelId;
-						((HardwareDevice) (PCCardModem) device).Manufacturer = strManufacturer;
-						((HardwareDevice) (PCCardModem) device).Firmware = strRevId;
+						device.Driver = strModelId;
+						device.Manufacturer = strManufacturer;
+						device.Firmware = strRevId;
 					}
 				}
 			}
@@ -1349,11 +1349,11 @@ namespace CyreZo
 							{
 								retVal = true;
 								curNetSelMode = NetworkSelectionMode.Manual;
-								((Gen25Network) curNetwork).MNC = ((Gen25Network) newNetwork).MNC;
-								((Gen25Network) curNetwork).MCC = ((Gen25Network) newNetwork).MCC;
-								((Gen25Network) curNetwork).Name = ((Gen25Network) newNetwork).Name;
-								((Gen25Network) curNetwork).State = NetworkStateType.Available;
-								((Gen25Network) curNetwork).SignalStrength = SignalStrengthType.Medium;
+								curNetwork.MNC = ((Gen25Network) newNetwork).MNC;
+								curNetwork.MCC = ((Gen25Network) newNetwork).MCC;
+								curNetwork.Name = ((Gen25Network) newNetwork).Name;
+								curNetwork.State = NetworkStateType.Available;
+								curNetwork.SignalStrength = SignalStrengthType.Medium;
 							
 								this.onNetworkStateChanged(NetworkStatus.NetworkStateChangeSuccessful, "Network available.", curNetwork.State);
 							}
@@ -2419,9 +2419,9 @@ namespace CyreZo
 				Band retVal = new Band("", 0, false);
 				for (int i = 0; i < bands.Count; i++)
 				{
-					if((bands)[i].Selected == true)
+					if(bands[i].Selected == true)
 					{
-						retVal = (bands)[i];
+						retVal = bands[i];
 						break;
 					}
 				}
@@ -2475,13 +2475,13 @@ namespace CyreZo
 				{
 					for (i = 0; i < bands.Count; i++)
 					{
-						if((bands)[i].Value == newBand.Value)
+						if(bands[i].Value == newBand.Value)
 						{
 							retVal = true;
-							(bands)[i].Selected = true;
+							bands[i].Selected = true;
 						}
 						else
-							(bands)[i].Selected = false;
+							bands[i].Selected = false;
 					}
 				}
 			}
