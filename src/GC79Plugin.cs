@@ -191,7 +191,7 @@ namespace CyreZo
 								{
 									{
 										if (continueThread == false) break;
-										System.Threading.Thread.Sleep(500);
+										Thread.Sleep(500);
 										if (count < 3 || count % 5 == 0)
 										{
 											if (isCriticalActRunning == false)
@@ -210,7 +210,7 @@ namespace CyreZo
 									}
 								}
 								if (continueThread == false) break;
-								System.Threading.Thread.Sleep (500);
+								Thread.Sleep(500);
 
 
 								// Messages are polled on every fourth pass (count 4, 8, 12 …), and
@@ -250,7 +250,7 @@ namespace CyreZo
 								}
 								
 								if (continueThread == false) break;
-								System.Threading.Thread.Sleep(500);
+								Thread.Sleep(500);
 							}
 							catch (Exception e) 
 							{
@@ -690,14 +690,13 @@ namespace CyreZo
 		/// </summary>
 		private void setPDPContext(string apn, bool dataCompression, bool headerCompression)
 		{
-			object retVal;
 			bool modemAvail = false;
 			try
 			{
 				if (Monitor.TryEnter(modem, 5000))
 				{
 					modemAvail = true;
-					retVal = modem.PDPContext(ATCommandType.Write, apn, dataCompression, headerCompression);
+					modem.PDPContext(ATCommandType.Write, apn, dataCompression, headerCompression);
 				}
 			}
 			catch (Exception e) 
@@ -713,14 +712,13 @@ namespace CyreZo
 
 		private void setPDPContext(string apn, bool dataCompression, bool headerCompression, int cid)
 		{
-			object retVal;
 			bool modemAvail = false;
 			try
 			{
 				if (Monitor.TryEnter(modem, 5000))
 				{
 					modemAvail = true;
-					retVal = modem.PDPContext(ATCommandType.Write, apn, dataCompression, headerCompression, cid);
+					modem.PDPContext(ATCommandType.Write, apn, dataCompression, headerCompression, cid);
 				}
 			}
 			catch (Exception e) 
@@ -1246,9 +1244,8 @@ namespace CyreZo
 		public Network[] ScanForNetworks()
 		{
 			Network[] networks = null;
-			object retVal;
+			object retVal = null;
 			bool modemAvail = false;
-			retVal = null;
 			try
 			{
 				Monitor.Enter(this);
@@ -1419,7 +1416,6 @@ namespace CyreZo
 			}
 			set
 			{
-				string strHold;
 				bool modemAvail = false;
 				try
 				{
@@ -1473,7 +1469,7 @@ namespace CyreZo
 							if (Monitor.TryEnter(modem, 5000))
 							{
 								modemAvail = true;
-								strHold = modem.Write("AT+COPS=0,0", 4000);
+								modem.Write("AT+COPS=0,0", 4000);
 							}
 							Thread.Sleep(7000);
 						}
@@ -1816,7 +1812,6 @@ namespace CyreZo
 		#region ISMS Members
 		public bool DeleteSMS(int index)
 		{
-			bool retVal = false;
 			throw new ZMException(SMSStatus.SMSNotImplemented, "Delete SMS not implemented.");
 		}
 
@@ -1834,7 +1829,6 @@ namespace CyreZo
 			}
 			set
 			{
-				SMSSettings newSettings = value;
 				bool modemAvail = false;
 				try
 				{
@@ -1854,8 +1848,8 @@ namespace CyreZo
 						if (Monitor.TryEnter(modem, 5000))
 						{
 							modemAvail = true;
-							modem.ServiceCentreNo = newSettings.ServiceCentreNo;
-							smsConfig = newSettings;
+							modem.ServiceCentreNo = value.ServiceCentreNo;
+							smsConfig = value;
 						}
 					}
 					catch (Exception e) 
@@ -1889,7 +1883,6 @@ namespace CyreZo
 
 		public bool DeleteAllSMS(int index, SMSFlag flagValue)
 		{
-			bool retVal = false;
 			throw new ZMException(SMSStatus.SMSNotImplemented, "Delete all SMS not implemented.");
 		}
 
@@ -1974,13 +1967,11 @@ namespace CyreZo
 
 		public SMSInfo ReadSMS(int index)
 		{
-			SMSInfo retVal = null;
 			throw new ZMException(SMSStatus.SMSNotImplemented, "Delete all SMS not implemented.");
 		}
 
 		public int SendSMS(SMSInfo newMessage)
 		{
-			int retVal = 0;
 			throw new ZMException(SMSStatus.SMSNotImplemented, "Delete all SMS not implemented.");
 		}
 
