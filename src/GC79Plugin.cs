@@ -1615,7 +1615,7 @@ namespace CyreZo
 			bool retVal, modemAvail;
 			retVal = modemAvail = false;
 			
-			bool pinType = false;
+			bool pukSent = false;
 			object sendStatus;
 
 			try
@@ -1639,7 +1639,7 @@ namespace CyreZo
 						{
 							modemAvail = true;
 							sendStatus = modem.Pin(ATCommandType.Write, currentPINPUK, newPIN);
-							pinType = true;
+							pukSent = true;
 						}
 					}
 					catch (Exception e) 
@@ -1661,7 +1661,7 @@ namespace CyreZo
 						{
 							modemAvail = true;
 							sendStatus = modem.Pin(ATCommandType.Write, currentPINPUK, null);
-							pinType = false;
+							pukSent = false;
 						}
 					}
 					catch (Exception e) 
@@ -1680,7 +1680,7 @@ namespace CyreZo
 					if (sendStatus.ToString().IndexOf("OK") >= 0)
 					{
 						retVal = true;
-						if (pinType == false)
+						if (pukSent == false)
 						{
 							//update the simstate
 							simState.setStatus(SIMStateType.PINEnabled, true);
@@ -2326,13 +2326,13 @@ namespace CyreZo
 			get
 			{
 				string ebse;
-				int returnedByte;
+				int selectedBandValue;
 				bool modemAvail = false;
 
 				ebse = "";
 				if(this.bands == null)
 				{
-					returnedByte = 4;
+					selectedBandValue = 4;
 					try
 					{
 						Monitor.Enter(this);
@@ -2367,7 +2367,7 @@ namespace CyreZo
 							ebse = ebse.Substring(ebse.Length-1, 1);
 							try
 							{
-								returnedByte = int.Parse(ebse);
+								selectedBandValue = int.Parse(ebse);
 							}
 							catch{}
 						}
@@ -2389,11 +2389,11 @@ namespace CyreZo
 						}
 					}
 					this.bands = new BandsCollection();
-					this.bands.Add(new Band("GSM 900", 0, returnedByte == 0));
-					this.bands.Add(new Band("DCS 1800", 1, returnedByte == 1));
-					this.bands.Add(new Band("Dual Band", 2, returnedByte == 2));
-					this.bands.Add(new Band("PCS 1900", 3, returnedByte == 3));
-					this.bands.Add(new Band("Auto", 4, returnedByte == 4));
+					this.bands.Add(new Band("GSM 900", 0, selectedBandValue == 0));
+					this.bands.Add(new Band("DCS 1800", 1, selectedBandValue == 1));
+					this.bands.Add(new Band("Dual Band", 2, selectedBandValue == 2));
+					this.bands.Add(new Band("PCS 1900", 3, selectedBandValue == 3));
+					this.bands.Add(new Band("Auto", 4, selectedBandValue == 4));
 				}
 				return this.bands;
 			}
