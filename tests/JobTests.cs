@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using CyreZo;
 using Xunit;
 
-// One test a job of ../shared/JOBS.md, then the branches its job rests on, each through a GC79Plugin
+// One test for each job the host gives the plug-in, then the branches its job rests on, each through a GC79Plugin
 // joined as the example host joins it, on a card file of the test's own. The card file is named by a
 // process-wide variable, so all tests stay in this one class and run one after another.
 public class JobTests : IDisposable
