@@ -8,9 +8,9 @@ using System.Threading.Tasks;
 using CyreZo;
 using Xunit;
 
-// One test for each job the host gives the plug-in, then the branches its job rests on, each through a GC79Plugin
-// joined as the example host joins it, on a card file of the test's own. The card file is named by a
-// process-wide variable, so all tests stay in this one class and run one after another.
+// One test for each job the host gives the plug-in, then the branches its job rests on, each through a
+// GC79Plugin joined as the example host joins it, on a card file of the test's own. The card file is named
+// by a process-wide variable, so all tests stay in this one class and run one after another.
 public class JobTests : IDisposable
 {
 	const string Delivered = "0791947101000000040B919471214365F700006221210100004005C8329BFD06";
